@@ -99,8 +99,9 @@ namespace Authd
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Authd.util.printOut.printOut.show("[Client Thread] Error, closing connection: " + e.Message);
                 connection.Close();
             }
             finally
