@@ -12,7 +12,7 @@ namespace Authd
         static byte[] _init = new byte[]
         {
             0x00,
-            (byte)0x9c, 
+            0x9c,
             0x77,  0xed,  0x03,  0x5a,  0x78,  0x00,  0x00
         };
 
@@ -61,7 +61,7 @@ namespace Authd
                     }
 
                     Authd.util.printOut.printOut.show("Incoming packet length: " + incoming.Length + "\nEncrypted Packet Data:\n");
-                    Authd.util.printOut.printOut.show(printData(incoming, (int)incoming.Length));
+                    Authd.util.printOut.printOut.show(printData(incoming, incoming.Length));
 
                     if (sum != packetLen - 2)
                     {
@@ -79,7 +79,7 @@ namespace Authd
                     bf.Decrypt(encrypted, decrypted, 0, 0, decrypted.Length);
 
                     int opcode = decrypted[0x00] & 0xFF;
-                    Authd.util.printOut.printOut.show(printData(decrypted, (int)decrypted.Length));
+                    Authd.util.printOut.printOut.show(printData(decrypted, decrypted.Length));
 
                     switch (opcode)
                     {
