@@ -20,8 +20,8 @@ namespace Authd
 
         public ClientThread(NetworkStream conn)
         {
-            byte[] tmp1 = Encoding.ASCII.GetBytes(Authd.util.ServerInfo.ServerInfo.getInstance().getBlowfishKey() + "\0");
-            bf = new Authd.util.Blowfish(tmp1);
+            byte[] key = Encoding.ASCII.GetBytes(Authd.util.ServerInfo.ServerInfo.getInstance().getBlowfishKey() + "\0");
+            bf = new Authd.util.Blowfish(key);
             connection = conn;
             Thread thread = new Thread(new ThreadStart(Run));
             thread.Start();
@@ -31,9 +31,9 @@ namespace Authd
         {
             try
             {
-                byte[] _init = { 11, 0 };
-                connection.WriteByte(_init[0]);
-                connection.WriteByte(_init[1]);
+                byte[] initLength = { 11, 0 };
+                connection.WriteByte(initLength[0]);
+                connection.WriteByte(initLength[1]);
                 connection.Write(ClientThread._init, 0, ClientThread._init.Length);
                 connection.Flush();
                 while (true)
@@ -153,10 +153,10 @@ namespace Authd
                     int text = i - 15;
                     for (int j = 0; j < 16; j++)
                     {
-                        int t1 = data[text++];
-                        if (t1 > 0x1f && t1 < 0x80)
+                        int c = data[text++];
+                        if (c > 0x1f && c < 0x80)
                         {
-                            dump.Append((char)t1);
+                            dump.Append((char)c);
                         }
                         else
                         {
@@ -177,10 +177,10 @@ namespace Authd
                 int text = data.Length - rest;
                 for (int j = 0; j < rest; j++)
                 {
-                    int t1 = data[text++];
-                    if (t1 > 0x1f && t1 < 0x80)
+                    int c = data[text++];
+                    if (c > 0x1f && c < 0x80)
                     {
-                        dump.Append((char)t1);
+                        dump.Append((char)c);
                     }
                     else
                     {

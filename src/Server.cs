@@ -16,7 +16,7 @@ namespace Authd
                 client.ReceiveBufferSize = 0xFF;
                 Authd.util.printOut.printOut.show("Connection accepted.");
                 NetworkStream clientStream = client.GetStream();
-                ClientThread clientThread = new ClientThread(clientStream);
+                new ClientThread(clientStream);
             }
         }
         public static void Main(string[] args)
